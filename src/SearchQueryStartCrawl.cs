@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Collections.Concurrent;
 using MahApps.Metro;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 
 namespace Expired_Domain_Finder
 {
@@ -290,11 +289,6 @@ namespace Expired_Domain_Finder
                             lock (GenericStatLockObject)
                             {
                                 DomainsCurrentlyCrawling--;
-                            }
-
-                            lock (GenericStatLockObject)
-                            {
-                                CrawlingDetailsObject.WebsiteCrawled++;
                             }
                         }
                     }, TaskCreationOptions.LongRunning);

@@ -53,7 +53,7 @@ namespace Expired_Domain_Finder
                 // Blocks the UI thread until the post completes; the response is not inspected, so
                 // the thanks message shows whatever the server returns. A network failure throws
                 // here instead.
-                var response = httpClient.PostAsync("http://bugreports.example/submit-bug", content).Result;
+                var response = httpClient.PostAsync(Properties.Settings.Default.BugReportURL, content).Result;
             }
 
             MessageBox.Show("Thanks, I'll take a look!", "Report sent");
