@@ -32,13 +32,14 @@ namespace ExpiredDomainFinder.Tests
                 Expired_Domain_Finder.Properties.Settings.Default.GoogleSearchURL = Search.Address + "/search";
                 GoogleScrape GoogleScrape1 = new GoogleScrape { keyword = "garden tools" };
                 List<string> Sites = new List<string>();
-                while (!GoogleScrape1.NoMoreWebsitesToReturn && !GoogleScrape1.ErrorHasOccured)
+                while (!GoogleScrape1.NoMoreWebsitesToReturn && !GoogleScrape1.ErrorHasOccured && GoogleScrape1.PageResultCounter < 5)
                 {
                     GoogleScrape1.GoogleStartGrab(new CancellationTokenSource());
                     Sites.AddRange(GoogleScrape1.ListOfWebsites);
                 }
 
                 Assert.Equal(new[] { "http://alpha.test", "http://beta.test:8080", "https://alpha.test", "http://www.gamma.test" }, Sites);
+                Assert.True(GoogleScrape1.NoMoreWebsitesToReturn);
                 Assert.False(GoogleScrape1.ErrorHasOccured);
                 Assert.Equal(3, GoogleScrape1.PageResultCounter);
             }
