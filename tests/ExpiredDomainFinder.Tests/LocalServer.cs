@@ -10,14 +10,12 @@ namespace ExpiredDomainFinder.Tests
 {
     /// <summary>
     /// An HTTP server on 127.0.0.1 for one test: each request is answered by the handler with a
-    /// status code and a body. Requests' paths with their queries, and their bodies, are kept in
-    /// Requests.
+    /// status code and a body.
     /// </summary>
     public sealed class LocalServer : IDisposable
     {
         private readonly HttpListener Listener = new HttpListener();
         public readonly string Address;
-        public readonly List<string> Requests = new List<string>();
 
         public LocalServer(Func<HttpListenerRequest, string, Tuple<int, string>> Handler)
         {
@@ -35,7 +33,6 @@ namespace ExpiredDomainFinder.Tests
                     HttpListenerContext Context;
                     try { Context = Listener.GetContext(); } catch (Exception) { return; }
                     string Body = new StreamReader(Context.Request.InputStream).ReadToEnd();
-                    lock (Requests) { Requests.Add(Context.Request.Url.PathAndQuery + " " + Body); }
                     Tuple<int, string> Answer = Handler(Context.Request, Body);
                     byte[] Bytes = Encoding.UTF8.GetBytes(Answer.Item2);
                     Context.Response.StatusCode = Answer.Item1;
