@@ -99,10 +99,10 @@ namespace Expired_Domain_Finder
                             {
                                 // Counts consecutive blocked responses across all workers. Any
                                 // successful page resets the count.
-                                BlockCounter++;
+                                System.Threading.Interlocked.Increment(ref BlockCounter);
                             } else
                             {
-                                BlockCounter = 0;
+                                System.Threading.Interlocked.Exchange(ref BlockCounter, 0);
                             }
                             
                             if (UrlCheckResult.NewListOFURLSToCheck != null)
@@ -110,14 +110,18 @@ namespace Expired_Domain_Finder
                                 foreach (LinkObject URLCheck in UrlCheckResult.NewListOFURLSToCheck)
                                 {
                                     // A URL already seen is skipped, so each page is queued at
-                                    // most once per site.
-                                    if (URlsWeKnownAbout.Contains(URLCheck.destinationURL))
+                                    // most once per site; the check and the add happen under one
+                                    // lock, as the site's workers share the bag.
+                                    lock (URlsWeKnownAbout)
                                     {
-                                        continue;
-                                    }
-                                    else
-                                    {
-                                        URlsWeKnownAbout.Add(URLCheck.destinationURL);
+                                        if (URlsWeKnownAbout.Contains(URLCheck.destinationURL))
+                                        {
+                                            continue;
+                                        }
+                                        else
+                                        {
+                                            URlsWeKnownAbout.Add(URLCheck.destinationURL);
+                                        }
                                     }
                                     lock (UrlsToProcessLockObject)
                                     {
@@ -149,22 +153,31 @@ namespace Expired_Domain_Finder
                                         {
                                             continue;
                                         }
-                                        if (!CrawlingDataObject.ExternalWebsitesHaveAlreadyCrawled.Contains(ExternalDomainFromURLCheck))
+                                        lock (CrawlingDataObject.ExternalWebsitesHaveAlreadyCrawled)
                                         {
-                                            CrawlingDataObject.ExternalWebsitesHaveAlreadyCrawled.Add(ExternalDomainFromURLCheck);
-                                            CrawlingDataObject.ExternalWebsitesWeNeedToCrawl.Add(ExternalDomainFromURLCheck);
+                                            if (!CrawlingDataObject.ExternalWebsitesHaveAlreadyCrawled.Contains(ExternalDomainFromURLCheck))
+                                            {
+                                                CrawlingDataObject.ExternalWebsitesHaveAlreadyCrawled.Add(ExternalDomainFromURLCheck);
+                                                CrawlingDataObject.ExternalWebsitesWeNeedToCrawl.Add(ExternalDomainFromURLCheck);
+                                            }
                                         }
 
                                     }
                                     // Each external domain is checked only once across the whole
-                                    // run, however many sites link to it.
-                                    if (CrawlingDataObject.ExternalWebsitesWeHaveChecked.Contains(ExternalDomainFromURLCheck))
+                                    // run, however many sites link to it; the check and the add
+                                    // happen under one lock, as every worker and site shares the bag.
+                                    bool AlreadyChecked;
+                                    lock (CrawlingDataObject.ExternalWebsitesWeHaveChecked)
+                                    {
+                                        AlreadyChecked = CrawlingDataObject.ExternalWebsitesWeHaveChecked.Contains(ExternalDomainFromURLCheck);
+                                        if (!AlreadyChecked) { CrawlingDataObject.ExternalWebsitesWeHaveChecked.Add(ExternalDomainFromURLCheck); }
+                                    }
+                                    if (AlreadyChecked)
                                     {
                                         continue;
                                     }
                                     else
                                     {
-                                        CrawlingDataObject.ExternalWebsitesWeHaveChecked.Add(ExternalDomainFromURLCheck);
                                         // Order matters for cost. The local top-million lookup
                                         // runs first, then the live check, and the registrar
                                         // availability check runs last and only on survivors.

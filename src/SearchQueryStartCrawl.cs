@@ -79,8 +79,8 @@ namespace Expired_Domain_Finder
             Logger.AddToActivityLog("Crawling...", "SearchQueryCrawl");
             GUIManager.DisableGUIForSearchQueryCrawl(_MainWindow);
             
-            // The outer task starts the producer and workers and returns at once; nothing here
-            // awaits tasks2.
+            // The outer task starts the producer and workers, then waits for every worker to
+            // stop before it sets EndOfCheck.
             Task.Run(() => 
             {
                 var AlreadyCrawledDomains = new List<string>();
@@ -134,13 +134,12 @@ namespace Expired_Domain_Finder
                             ResultsReturned += GoogleScrape1.ListOfWebsites.Count();
                             // Stops only when the limit setting is on and at least 100 results
                             // have come back, so a limit below 100 acts as 100. With a limit of
-                            // 250 and 100 results per page, the third page brings 300 and ends the
-                            // query.
+                            // 250 and 100 results per page, the third page brings 300; its sites
+                            // are queued and then the query ends.
                             if (ResultsReturned >= 100 && ( Expired_Domain_Finder.Properties.Settings.Default.LimitResultsToCrawlPerSearchQuery && ResultsReturned >= Expired_Domain_Finder.Properties.Settings.Default.AmountToLimitTo ))
                             {
                                 Logger.AddToActivityLog("Hit results limit of " + Expired_Domain_Finder.Properties.Settings.Default.AmountToLimitTo + " for search term " + keyword + " on page " + GoogleScrape1.PageResultCounter, "SearchQueryCrawl");
                                 StoppedEarly = true;
-                                break;
                             }
 
 
@@ -183,6 +182,11 @@ namespace Expired_Domain_Finder
                                 }
                             }
                             #endregion
+
+                            if (StoppedEarly)
+                            {
+                                break;
+                            }
                         }
 
                         // Block and error counts and their log lines are only recorded when the
@@ -247,11 +251,10 @@ namespace Expired_Domain_Finder
 
                             lock (WebsitesRemainingToCrawl)
                             {
-                                // Empty list after the last query means the crawl is over; the
-                                // first worker to see this sets EndOfCheck.
+                                // Empty list after the last query means this worker is done;
+                                // the others may still be crawling their last sites.
                                 if (WebsitesRemainingToCrawl.Count == 0 && EndOfSearches) 
                                 {
-                                    EndOfCheck = true;
                                     break; 
                                 }
 
@@ -272,10 +275,13 @@ namespace Expired_Domain_Finder
                                 CrawlingDetailsObject.WebsitesLeftToCrawl = WebsitesRemainingToCrawl.Count;
                             }
                             #region Check if we've already crawled this website
-                            // A site listed by several queries is crawled once; this list is not
-                            // locked although every worker uses it.
-                            if (AlreadyCrawledDomains.Contains(WebsiteToCheck)) continue;
-                            else { AlreadyCrawledDomains.Add(WebsiteToCheck); }
+                            // A site listed by several queries is crawled once; the check and
+                            // the add happen under one lock, as every worker uses this list.
+                            lock (AlreadyCrawledDomains)
+                            {
+                                if (AlreadyCrawledDomains.Contains(WebsiteToCheck)) continue;
+                                else { AlreadyCrawledDomains.Add(WebsiteToCheck); }
+                            }
                             #endregion
 
                             lock (GenericStatLockObject)
@@ -294,6 +300,8 @@ namespace Expired_Domain_Finder
                     }, TaskCreationOptions.LongRunning);
                     tasks2.Add(t2);
                 }
+                Task.WaitAll(tasks2.ToArray());
+                EndOfCheck = true;
             }, po.CancellationToken);
 
             Task.Run(() => 

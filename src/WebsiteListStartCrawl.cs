@@ -40,8 +40,10 @@ namespace Expired_Domain_Finder
 
             System.Threading.Tasks.ParallelOptions po = new System.Threading.Tasks.ParallelOptions();
             // Creates a new token source on every run, because the previous one is disposed in the
-            // finally block when its crawl ends.
+            // finally block when its crawl ends. That block disposes this run's own source, which
+            // the cts field may no longer hold by then.
             cts = new System.Threading.CancellationTokenSource();
+            System.Threading.CancellationTokenSource RunCancellationTokenSource = cts;
             po.CancellationToken = cts.Token;
             // Caps how many sites are crawled at once. Each site also starts its own set of page
             // worker threads.
@@ -90,7 +92,7 @@ namespace Expired_Domain_Finder
                 }
                 finally
                 {
-                    cts.Dispose();
+                    RunCancellationTokenSource.Dispose();
                 }
                 // The display loop polls this flag, and setting it lets that loop log completion
                 // and re-enable the window.
