@@ -51,7 +51,7 @@ namespace Expired_Domain_Finder
             {
                 // ShowErrors opens itself modally in its constructor, so this line blocks until
                 // the user closes it.
-                var d = new ShowErrors(new List<string>{"Please enter your Google search queries to crawl from"});
+                new ShowErrors(new List<string>{"Please enter your Google search queries to crawl from"});
                 return;
             }
             #endregion
@@ -86,16 +86,16 @@ namespace Expired_Domain_Finder
                 var AlreadyCrawledDomains = new List<string>();
                 var WebsitesRemainingToCrawl = new List<string>();
 
-                var tasks2 = new List<Task>();
+                var WorkerTasks = new List<Task>();
 
-                var t3 = Task.Run(() =>
+                Task.Run(() =>
                 {
                 #region Go off and grab a list based on Google search keywords
                     foreach (var keyword in SearchQueryList)
                     {
-                        var GoogleScrape1 = new GoogleScrape();
+                        var GoogleScrape = new GoogleScrape();
 
-                        GoogleScrape1.keyword = keyword;
+                        GoogleScrape.keyword = keyword;
 
                         int ResultsReturned = 0;
                         var StoppedEarly = false;
@@ -111,15 +111,15 @@ namespace Expired_Domain_Finder
 
                             // PageResultCounter is zero-based here, so the log shows page 1 for
                             // the first request.
-                            Logger.AddToActivityLog("Sending query to Google for keyword " + keyword + " page " + (GoogleScrape1.PageResultCounter + 1), "SearchQueryCrawl");
-                            if (GoogleScrape1.NoMoreWebsitesToReturn || GoogleScrape1.ErrorHasOccured)
+                            Logger.AddToActivityLog("Sending query to Google for keyword " + keyword + " page " + (GoogleScrape.PageResultCounter + 1), "SearchQueryCrawl");
+                            if (GoogleScrape.NoMoreWebsitesToReturn || GoogleScrape.ErrorHasOccured)
                             {
                                 break;
                             }
 
-                            GoogleScrape1.GoogleStartGrab(cts);
+                            GoogleScrape.GoogleStartGrab(cts);
 
-                            if (GoogleScrape1.IPBlocked)
+                            if (GoogleScrape.IPBlocked)
                             {
                                 BlockedSearchQueries++;
                             }
@@ -131,31 +131,31 @@ namespace Expired_Domain_Finder
                                 break;
                             }
 
-                            ResultsReturned += GoogleScrape1.ListOfWebsites.Count();
+                            ResultsReturned += GoogleScrape.ListOfWebsites.Count();
                             // Stops only when the limit setting is on and at least 100 results
                             // have come back, so a limit below 100 acts as 100. With a limit of
                             // 250 and 100 results per page, the third page brings 300; its sites
                             // are queued and then the query ends.
                             if (ResultsReturned >= 100 && ( Expired_Domain_Finder.Properties.Settings.Default.LimitResultsToCrawlPerSearchQuery && ResultsReturned >= Expired_Domain_Finder.Properties.Settings.Default.AmountToLimitTo ))
                             {
-                                Logger.AddToActivityLog("Hit results limit of " + Expired_Domain_Finder.Properties.Settings.Default.AmountToLimitTo + " for search term " + keyword + " on page " + GoogleScrape1.PageResultCounter, "SearchQueryCrawl");
+                                Logger.AddToActivityLog("Hit results limit of " + Expired_Domain_Finder.Properties.Settings.Default.AmountToLimitTo + " for search term " + keyword + " on page " + GoogleScrape.PageResultCounter, "SearchQueryCrawl");
                                 StoppedEarly = true;
                             }
 
 
                             #region Add to list to crawl - Check List
-                            if (GoogleScrape1.ListOfWebsites.Count > 0)
+                            if (GoogleScrape.ListOfWebsites.Count > 0)
                             {
                                 if (MetaTagWordsToCheckFor.Length > 0)
                                 {
-                                    var HomePageChecker1 = new HomePageChecker();    
+                                    var HomePageChecker = new HomePageChecker();    
 
                                     // Home pages are checked up to 100 at a time; each matching
                                     // site is added under the list lock because workers remove
                                     // from it at the same time.
-                                    Parallel.ForEach(GoogleScrape1.ListOfWebsites, new ParallelOptions { MaxDegreeOfParallelism = 100 },(WebsiteToCheck) => 
+                                    Parallel.ForEach(GoogleScrape.ListOfWebsites, new ParallelOptions { MaxDegreeOfParallelism = 100 },(WebsiteToCheck) => 
                                     {
-                                        if (HomePageChecker1.DoCheck(WebsiteToCheck, MetaTagWordsToCheckFor))
+                                        if (HomePageChecker.DoCheck(WebsiteToCheck, MetaTagWordsToCheckFor))
                                         {
                                             lock (WebsitesRemainingToCrawl)
                                             {
@@ -173,7 +173,7 @@ namespace Expired_Domain_Finder
                                 {
                                     lock (WebsitesRemainingToCrawl)
                                     {
-                                        WebsitesRemainingToCrawl.AddRange(GoogleScrape1.ListOfWebsites);
+                                        WebsitesRemainingToCrawl.AddRange(GoogleScrape.ListOfWebsites);
                                     }
                                     lock (GenericStatLockObject)
                                     {
@@ -193,17 +193,17 @@ namespace Expired_Domain_Finder
                         // query ran to its own end, not when cancelled or limited.
                         if (!StoppedEarly)
                         {
-                            if (GoogleScrape1.IPBlocked) { CrawlingDetailsObject.GoogleBlocks++; }
-                            if (GoogleScrape1.ErrorHasOccured) { CrawlingDetailsObject.GoogleScrapeErrors++; }
+                            if (GoogleScrape.IPBlocked) { CrawlingDetailsObject.GoogleBlocks++; }
+                            if (GoogleScrape.ErrorHasOccured) { CrawlingDetailsObject.GoogleScrapeErrors++; }
 
-                            if (GoogleScrape1.NoMoreWebsitesToReturn)
+                            if (GoogleScrape.NoMoreWebsitesToReturn)
                             {
                                 Logger.AddToActivityLog("No more results from Google for " + keyword, "SearchQueryCrawl");
                             }
 
-                            if (GoogleScrape1.ErrorHasOccured)
+                            if (GoogleScrape.ErrorHasOccured)
                             {
-                                Logger.AddToActivityLog("Error with keyword " + keyword + " page " + GoogleScrape1.PageResultCounter + " on Google", "SearchQueryCrawl");
+                                Logger.AddToActivityLog("Error with keyword " + keyword + " page " + GoogleScrape.PageResultCounter + " on Google", "SearchQueryCrawl");
                             }
                         }
 
@@ -230,7 +230,7 @@ namespace Expired_Domain_Finder
                 // synchronous domain crawl.
                 for (int i = 0; i < Properties.Settings.Default.ConcurrentWebsitesToCrawl; i++)
                 {
-                    var t2 = Task.Factory.StartNew(() =>
+                    var WorkerTask = Task.Factory.StartNew(() =>
                     {
                         var NoWebsitesAvailableToCrawl = false;
                         while (true)
@@ -289,18 +289,18 @@ namespace Expired_Domain_Finder
                                 DomainsCurrentlyCrawling++;
                             }
                             
-                            var DomainCrawler1 = new DomainCrawler();
+                            var DomainCrawler = new DomainCrawler();
 
-                            DomainCrawler1.StartCrawlOfDomain(WebsiteToCheck, CrawlingDetailsObject, CrawlingDataObject, po.CancellationToken);
+                            DomainCrawler.StartCrawlOfDomain(WebsiteToCheck, CrawlingDetailsObject, CrawlingDataObject, po.CancellationToken);
                             lock (GenericStatLockObject)
                             {
                                 DomainsCurrentlyCrawling--;
                             }
                         }
                     }, TaskCreationOptions.LongRunning);
-                    tasks2.Add(t2);
+                    WorkerTasks.Add(WorkerTask);
                 }
-                Task.WaitAll(tasks2.ToArray());
+                Task.WaitAll(WorkerTasks.ToArray());
                 EndOfCheck = true;
             }, po.CancellationToken);
 

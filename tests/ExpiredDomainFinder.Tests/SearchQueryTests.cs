@@ -30,18 +30,18 @@ namespace ExpiredDomainFinder.Tests
                 ? Tuple.Create(200, PagesByStart[Request.QueryString["start"]]) : Tuple.Create(200, "<p>No results</p>")))
             {
                 Expired_Domain_Finder.Properties.Settings.Default.GoogleSearchURL = Search.Address + "/search";
-                GoogleScrape GoogleScrape1 = new GoogleScrape { keyword = "garden tools" };
+                GoogleScrape GoogleScrape = new GoogleScrape { keyword = "garden tools" };
                 List<string> Sites = new List<string>();
-                while (!GoogleScrape1.NoMoreWebsitesToReturn && !GoogleScrape1.ErrorHasOccured && GoogleScrape1.PageResultCounter < 5)
+                while (!GoogleScrape.NoMoreWebsitesToReturn && !GoogleScrape.ErrorHasOccured && GoogleScrape.PageResultCounter < 5)
                 {
-                    GoogleScrape1.GoogleStartGrab(new CancellationTokenSource());
-                    Sites.AddRange(GoogleScrape1.ListOfWebsites);
+                    GoogleScrape.GoogleStartGrab(new CancellationTokenSource());
+                    Sites.AddRange(GoogleScrape.ListOfWebsites);
                 }
 
                 Assert.Equal(new[] { "http://alpha.test", "http://beta.test:8080", "https://alpha.test", "http://www.gamma.test" }, Sites);
-                Assert.True(GoogleScrape1.NoMoreWebsitesToReturn);
-                Assert.False(GoogleScrape1.ErrorHasOccured);
-                Assert.Equal(3, GoogleScrape1.PageResultCounter);
+                Assert.True(GoogleScrape.NoMoreWebsitesToReturn);
+                Assert.False(GoogleScrape.ErrorHasOccured);
+                Assert.Equal(3, GoogleScrape.PageResultCounter);
             }
         }
 
@@ -51,10 +51,10 @@ namespace ExpiredDomainFinder.Tests
             using (LocalServer Search = new LocalServer((Request, Body) => Tuple.Create(429, "")))
             {
                 Expired_Domain_Finder.Properties.Settings.Default.GoogleSearchURL = Search.Address + "/search";
-                GoogleScrape GoogleScrape1 = new GoogleScrape { keyword = "garden" };
-                GoogleScrape1.GoogleStartGrab(new CancellationTokenSource());
-                Assert.True(GoogleScrape1.IPBlocked);
-                Assert.True(GoogleScrape1.ErrorHasOccured);
+                GoogleScrape GoogleScrape = new GoogleScrape { keyword = "garden" };
+                GoogleScrape.GoogleStartGrab(new CancellationTokenSource());
+                Assert.True(GoogleScrape.IPBlocked);
+                Assert.True(GoogleScrape.ErrorHasOccured);
             }
         }
 
@@ -64,10 +64,10 @@ namespace ExpiredDomainFinder.Tests
             using (LocalServer Site = new LocalServer((Request, Body) => Tuple.Create(200,
                 "<html><head><title>Garden Tools</title><meta name='description' content='Fresh compost'></head><body>Secret words</body></html>")))
             {
-                HomePageChecker HomePageChecker1 = new HomePageChecker();
-                Assert.True(HomePageChecker1.DoCheck(Site.Address, new[] { "GARDEN" }));
-                Assert.True(HomePageChecker1.DoCheck(Site.Address, new[] { "nothing", "compost" }));
-                Assert.False(HomePageChecker1.DoCheck(Site.Address, new[] { "secret" }));
+                HomePageChecker HomePageChecker = new HomePageChecker();
+                Assert.True(HomePageChecker.DoCheck(Site.Address, new[] { "GARDEN" }));
+                Assert.True(HomePageChecker.DoCheck(Site.Address, new[] { "nothing", "compost" }));
+                Assert.False(HomePageChecker.DoCheck(Site.Address, new[] { "secret" }));
             }
         }
     }
