@@ -330,7 +330,7 @@ namespace Expired_Domain_Finder
                             if (min.Length == 1) min = "0" + min;
                             if (seconds.Length == 1) seconds = "0" + seconds;
 
-                            _MainWindow.SearchQueryCrawlCrawlWCrawlDuration.Content = String.Format("Run duration: {0}:{1}:{2}", hour, min, seconds);
+                            _MainWindow.SearchQueryCrawlCrawlDuration.Content = String.Format("Run duration: {0}:{1}:{2}", hour, min, seconds);
 
                             // Ticks every 500 ms, so a given second is usually seen twice; the
                             // per-minute figure is pages crawled between second 00 and second 59
@@ -375,7 +375,7 @@ namespace Expired_Domain_Finder
                             }
                             lock (CrawlingDetailsObject)
                             {
-                                _MainWindow.SearchQueryCrawlCrawlExpiredDomiansFound.Content = "Expired domains found: " + CrawlingDetailsObject.ExpiredDomainsFound;
+                                _MainWindow.SearchQueryCrawlCrawlExpiredDomainsFound.Content = "Expired domains found: " + CrawlingDetailsObject.ExpiredDomainsFound;
                             }
                             lock (SearchQueryLockObject)
                             {

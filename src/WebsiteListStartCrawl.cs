@@ -166,7 +166,7 @@ namespace Expired_Domain_Finder
                         }
                         lock (CrawlingDetailsObject)
                         {
-                            _MainWindow.WebsiteListCrawlExpiredDomiansFound.Content = "Expired domains found: " + CrawlingDetailsObject.ExpiredDomainsFound.ToString();
+                            _MainWindow.WebsiteListCrawlExpiredDomainsFound.Content = "Expired domains found: " + CrawlingDetailsObject.ExpiredDomainsFound.ToString();
                         }
                         lock (WebsiteListCrawlMethodLock)
                         {
@@ -174,7 +174,7 @@ namespace Expired_Domain_Finder
                         }
                         lock (WebsiteListCrawlMethodLock)
                         {
-                            _MainWindow.WebsiteListCrawlWebsitesWebsitesCrawled.Content = "Websites crawled: " + WebsitesCrawled.ToString();
+                            _MainWindow.WebsiteListCrawlWebsitesCrawled.Content = "Websites crawled: " + WebsitesCrawled.ToString();
                         }
                         lock (CrawlingDetailsObject)
                         {
