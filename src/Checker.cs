@@ -58,7 +58,7 @@ namespace Expired_Domain_Finder
                         string LinkHost = WithoutWww(Link.Host);
                         if (LinkHost == SiteHost)
                         {
-                            Result.NewListOFURLSToCheck.Add(new LinkObject { sourceURL = url.URLAddress, destinationURL = Link.GetLeftPart(UriPartial.Query), anchorText = HtmlEntity.DeEntitize(Anchor.InnerText).Trim() });
+                            Result.NewListOfURLsToCheck.Add(new LinkObject { sourceURL = url.URLAddress, destinationURL = Link.GetLeftPart(UriPartial.Query), anchorText = HtmlEntity.DeEntitize(Anchor.InnerText).Trim() });
                         }
                         else if (!Result.ListOfExternalDomainsFromURL.Contains(LinkHost))
                         {

@@ -22,7 +22,7 @@ namespace Expired_Domain_Finder
         {
             try
             {
-                ConcurrentBag<string> URlsWeKnownAbout = new ConcurrentBag<string>();
+                ConcurrentBag<string> URLsWeKnowAbout = new ConcurrentBag<string>();
                 if (!DomainToCrawl.ToLower().StartsWith("http://") & !DomainToCrawl.ToLower().StartsWith("https://"))
                 {
                     DomainToCrawl = "http://" + DomainToCrawl;
@@ -105,22 +105,22 @@ namespace Expired_Domain_Finder
                                 System.Threading.Interlocked.Exchange(ref BlockCounter, 0);
                             }
                             
-                            if (UrlCheckResult.NewListOFURLSToCheck != null)
+                            if (UrlCheckResult.NewListOfURLsToCheck != null)
                             {
-                                foreach (LinkObject URLCheck in UrlCheckResult.NewListOFURLSToCheck)
+                                foreach (LinkObject URLCheck in UrlCheckResult.NewListOfURLsToCheck)
                                 {
                                     // A URL already seen is skipped, so each page is queued at
                                     // most once per site; the check and the add happen under one
                                     // lock, as the site's workers share the bag.
-                                    lock (URlsWeKnownAbout)
+                                    lock (URLsWeKnowAbout)
                                     {
-                                        if (URlsWeKnownAbout.Contains(URLCheck.destinationURL))
+                                        if (URLsWeKnowAbout.Contains(URLCheck.destinationURL))
                                         {
                                             continue;
                                         }
                                         else
                                         {
-                                            URlsWeKnownAbout.Add(URLCheck.destinationURL);
+                                            URLsWeKnowAbout.Add(URLCheck.destinationURL);
                                         }
                                     }
                                     lock (UrlsToProcessLockObject)

@@ -15,7 +15,7 @@ namespace Expired_Domain_Finder
         public bool didErrorOccur;
         public bool CrawlerBlocked;
 
-        public List<LinkObject> NewListOFURLSToCheck = new List<LinkObject>();
+        public List<LinkObject> NewListOfURLsToCheck = new List<LinkObject>();
         public List<string> ListOfExternalDomainsFromURL = new List<string>();
     }
 }
