@@ -208,9 +208,8 @@ namespace Expired_Domain_Finder
                                                 // Waits for the Moz request rate limit before
                                                 // sending.
                                                 MozConnectionManager.CanWeSentRequestYet();
-                                                MozStatsObjectBulk result = new MozStatsObjectBulk();
                                                 MozChecker MozChecker = new MozChecker();
-                                                result = MozChecker.GetStatsForUrlsBatchRequest(new List<string> { ExternalDomainFromURLCheck });
+                                                MozStatsObjectBulk result = MozChecker.GetStatsForUrlsBatchRequest(new List<string> { ExternalDomainFromURLCheck });
                                                 if (result.error == false && result.MozStatList.Count > 0)
                                                 {
                                                     foreach (MozStats mozStats in result.MozStatList)
